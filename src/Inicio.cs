@@ -1505,7 +1505,7 @@ namespace FirmaMultiBrowser
                     {
                         for (int i = 0; i <= Firmas - 1; i++)
                         {
-                            aCertificado = nodos.Item(i).Attributes.Item(1).Value.Split("|".ToCharArray());
+                            aCertificado = nodos.Item(i).Attributes.GetNamedItem("Id").Value.Split("|".ToCharArray());
                             id_firmante = System.Convert.ToInt32(aCertificado[1]);
                             cantidad = (int)System.Convert.ToInt32(aCertificado[2]);
                             // 'Si es firma con o sin destino validar que el numero total de firmantes sea similar al parametro
