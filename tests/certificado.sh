@@ -1,0 +1,23 @@
+#!/usr/bin/env bash
+# Makes a self-signed test certificate for RUT $1 (e.g. 12345678-9) and puts it, with its
+# private key, in Mono's store of the current user ($HOME/.config/.mono/certs/MY).
+# Under Mono the signer reads the RUT from the Subject Alternative Name as Mono prints it:
+# a DNS name holding '160a' and the hex of the RUT. The policy makes the certificate type RDG.
+set -e
+rut=$1
+dir=$(mktemp -d)
+hex=$(printf '%s' "$rut" | od -An -tx1 | tr -d ' \n')
+openssl req -x509 -newkey rsa:2048 -nodes -days 365 -keyout "$dir/clave.pem" -out "$dir/cert.pem" \
+  -subj "/CN=Firmante $rut/C=CL" -addext "subjectAltName=DNS:160a$hex" \
+  -addext "certificatePolicies=1.3.6.1.4.1.99999.1" 2>/dev/null
+openssl pkcs12 -export -in "$dir/cert.pem" -inkey "$dir/clave.pem" -out "$dir/cert.pfx" -passout pass:prueba \
+  -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
+certmgr -add -c -p prueba My "$dir/cert.pfx" >/dev/null
+certs=${XDG_CONFIG_HOME:-$HOME/.config}/.mono/certs
+# Mono opens the store as MY; certmgr writes to My: keep one folder, under both names.
+if [ ! -L "$certs/MY" ]; then
+  mv "$certs/MY"/* "$certs/My/" 2>/dev/null || true
+  rm -rf "$certs/MY"
+  ln -s My "$certs/MY"
+fi
+rm -rf "$dir"
