@@ -7,9 +7,18 @@ set -e
 rut=$1
 dir=$(mktemp -d)
 hex=$(printf '%s' "$rut" | od -An -tx1 | tr -d ' \n')
-openssl req -x509 -newkey rsa:2048 -nodes -days 365 -keyout "$dir/clave.pem" -out "$dir/cert.pem" \
-  -subj "/CN=Firmante $rut/C=CL" -addext "subjectAltName=DNS:160a$hex" \
-  -addext "certificatePolicies=1.3.6.1.4.1.99999.1" 2>/dev/null
+# Mono hands the key to BoringSSL, which refuses a key number shorter than its full length
+# (Mono writes it with leading zeros); OpenSSL 3 often makes one, so make keys until all are full.
+completa() {
+  openssl rsa -in "$dir/clave.pem" -noout -text | awk '/^[a-zA-Z]/ { f = $1; next } { gsub(/[ :]/, ""); h[f] = h[f] $0 }
+    END { for (k in h) { sub(/^00/, "", h[k]); n[k] = length(h[k]) }
+          exit !(n["privateExponent:"] == 512 && n["exponent1:"] == 256 && n["exponent2:"] == 256 && n["coefficient:"] == 256) }'
+}
+until [ -f "$dir/cert.pem" ] && completa; do
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -keyout "$dir/clave.pem" -out "$dir/cert.pem" \
+    -subj "/CN=Firmante $rut/C=CL" -addext "subjectAltName=DNS:160a$hex" \
+    -addext "certificatePolicies=1.3.6.1.4.1.99999.1" 2>/dev/null
+done
 openssl pkcs12 -export -in "$dir/cert.pem" -inkey "$dir/clave.pem" -out "$dir/cert.pfx" -passout pass:prueba \
   -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1
 certmgr -add -c -p prueba My "$dir/cert.pfx" >/dev/null
