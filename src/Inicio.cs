@@ -1146,12 +1146,15 @@ namespace FirmaMultiBrowser
                         if (fecha_vigencia != "OK")
                         {
                             mensaje = mensaje + fecha_vigencia;
+                            return mensaje;
                         }
 
                         retorno_crl = Validar_Certificado_CRL(String_Serial);
                         if (retorno_crl != "OK")
                         {
                             mensaje = mensaje + retorno_crl;
+                            if (retorno_crl == "-El certificado esta revocado")
+                                return mensaje;
                         }
                     }
                     catch (Exception ex)
@@ -1174,7 +1177,10 @@ namespace FirmaMultiBrowser
                     {
                         cadena = Valida_Cadena_Confianza();
                         if (cadena != "OK")
+                        {
                             mensaje = mensaje + "-Debe instalar el certificado raíz y/o intermedio (" + cadena + ")";
+                            return mensaje;
+                        }
 
                     }
                     catch (Exception ex)

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace FirmaMultiBrowser.Tests
 {
-    // The server stand-in, two signers' certificate stores and the signer run as a user runs it,
+    // The server stand-in, the signers' certificate stores and the signer run as a user runs it,
     // under the Xvfb display that the test command gives.
     public class Entorno
     {
@@ -23,6 +23,7 @@ namespace FirmaMultiBrowser.Tests
         public readonly string Datos = Path.Combine(Path.GetTempPath(), "firma-datos-" + Guid.NewGuid().ToString("N"));
         public readonly string FirmanteA = Almacen("12345678-9");
         public readonly string FirmanteB = Almacen("11111111-1");
+        public readonly string FirmanteSinRaiz = Almacen("12345678-9");
         public readonly string Fecha = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss", CultureInfo.InvariantCulture);
         readonly List<string> lineas = new List<string>();
         public readonly Servidor.Servidor Servidor;
@@ -30,6 +31,8 @@ namespace FirmaMultiBrowser.Tests
         public Entorno()
         {
             Directory.CreateDirectory(Datos);
+            // A certificate whose CA is not among the user's trusted roots.
+            Directory.Delete(Path.Combine(FirmanteSinRaiz, ".config/.mono/certs/Trust"), true);
             File.Copy(Path.Combine(Carpeta, "datos", "1_1.xml"), Path.Combine(Datos, "1_1.xml"));
             Servidor = Iniciar();
         }

@@ -76,7 +76,8 @@ namespace FirmaMultiBrowser.Tests
         [InlineData("3_1", "12345678-9", "1", null, "-No se puede obtener la fecha actual del servidor (xml)")]
         [InlineData("3_2", "12345678-9", "2", "Home Return", "-El contenido ya fue firmado por el mismo firmante")]
         [InlineData("1_1", "12345678-9", "1", "Tab Tab Return", "-El proceso de firma ha sido cancelado por el usuario")]
-        public void Una_comprobacion_fallida_avisa_el_motivo(string libroHoja, string run, string correlativo, string teclas, string motivo)
+        [InlineData("1_1", "12345678-9", "1", "Home Return", "-Debe instalar el certificado raíz y/o intermedio (PartialChain)", false)]
+        public void Una_comprobacion_fallida_avisa_el_motivo(string libroHoja, string run, string correlativo, string teclas, string motivo, bool raizDeConfianza = true)
         {
             e.Hoja("3_1", "<data><folio Id=\"folio3\">Sin timestamp</folio></data>");
             e.Hoja("3_2", HojaDeDosFirmantes("<Signature xmlns=\"http://www.w3.org/2000/09/xmldsig#\" Id=\"0123456789|1|2\"><SignedInfo>"
@@ -84,7 +85,7 @@ namespace FirmaMultiBrowser.Tests
             string[] partes = libroHoja.Split('_');
             string firmantes = correlativo == "2" ? "2" : "1";
 
-            JObject mensaje = e.Firmar(e.Servidor.Enlace(partes[0], partes[1], run, correlativo, firmantes), e.FirmanteA, Dialogo, teclas);
+            JObject mensaje = e.Firmar(e.Servidor.Enlace(partes[0], partes[1], run, correlativo, firmantes), raizDeConfianza ? e.FirmanteA : e.FirmanteSinRaiz, Dialogo, teclas);
 
             Assert.Equal("-1", (string)mensaje["numero"]);
             Assert.StartsWith("Error: -", (string)mensaje["text"]);
