@@ -430,13 +430,14 @@ namespace FirmaMultiBrowser
                 Environment.Exit(0);
             }
         }
+        static System.Threading.Mutex instancia;
         static bool FirstInstance
         {
             get
             {
                 bool FirstInstance;
                 string ExeName = System.Reflection.Assembly.GetEntryAssembly().FullName;
-                new System.Threading.Mutex(true, ExeName, out FirstInstance);
+                instancia = new System.Threading.Mutex(true, ExeName, out FirstInstance);
                 return FirstInstance;
             }
         }
