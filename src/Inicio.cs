@@ -225,14 +225,14 @@ namespace FirmaMultiBrowser
                         {
                             string resultadoXML = "";
 
-                            string url_certificado = url_servidor + "/webapi/api/customers/retornaxml?libro=" + id_libro + "&hoja=" + hoja + "&cookie=" + Cookie;
-                            Uri urlCert = new Uri(url_certificado);
-                            var WebRequest = (HttpWebRequest)System.Net.WebRequest.Create(urlCert);
-                            WebRequest.PreAuthenticate = true;
-                            WebRequest.Headers.Add("Authorization", "Bearer " + this.token);
-                            using (var httpResponse1 = (HttpWebResponse)WebRequest.GetResponse())
+                            string url_xml = url_servidor + "/webapi/api/customers/retornaxml?libro=" + id_libro + "&hoja=" + hoja + "&cookie=" + Cookie;
+                            Uri urlXml = new Uri(url_xml);
+                            var peticion = (HttpWebRequest)System.Net.WebRequest.Create(urlXml);
+                            peticion.PreAuthenticate = true;
+                            peticion.Headers.Add("Authorization", "Bearer " + this.token);
+                            using (var httpResponse = (HttpWebResponse)peticion.GetResponse())
                             {
-                                using (var stream = httpResponse1.GetResponseStream())
+                                using (var stream = httpResponse.GetResponseStream())
                                 {
                                     using (var reader = new StreamReader(stream))
                                     {
@@ -257,7 +257,7 @@ namespace FirmaMultiBrowser
                                     }
                                     catch (Exception e)
                                     {
-                                        var respuesta76 = new
+                                        var respuesta1 = new
                                         {
                                             certificado = new
                                             {
@@ -265,8 +265,8 @@ namespace FirmaMultiBrowser
                                             text = "Error: " + result
                                             }
                                         };
-                                        string mensaje_signalr76 = new JavaScriptSerializer().Serialize(respuesta76);
-                                        await mensajeSignalrAsync(context, mensaje_signalr76, url_servidor);
+                                        string mensaje_signalr1 = new JavaScriptSerializer().Serialize(respuesta1);
+                                        await mensajeSignalrAsync(context, mensaje_signalr1, url_servidor);
                                         Environment.Exit(0);
                                     }
                                     string valida = Validar_Firma(document.OuterXml); 
@@ -445,7 +445,7 @@ namespace FirmaMultiBrowser
         {
             XmlDocument xml = new XmlDocument();
             xml.PreserveWhitespace = true;
-            string murro2;
+            string retorno;
             int cantidadCertificado = 0;
             int cantidadSignatures = 0;
             try
@@ -479,20 +479,20 @@ namespace FirmaMultiBrowser
 
                     if (n_nodos_firma == nodos_correctos)
                     {
-                        murro2 = "DOK";
+                        retorno = "DOK";
                     }
                     else
                     {
-                        murro2 = "NODOK(" + n_nodos_firma.ToString() + "-" + nodos_correctos.ToString() + ")";
+                        retorno = "NODOK(" + n_nodos_firma.ToString() + "-" + nodos_correctos.ToString() + ")";
                     }
 
                 }
                 else
                 {
-                    murro2 = "NODOK(cantidad de firmas y certificados incorrecta)";
+                    retorno = "NODOK(cantidad de firmas y certificados incorrecta)";
                 }
 
-                return murro2;
+                return retorno;
             }
             catch (Exception e)
             {
