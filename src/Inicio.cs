@@ -90,7 +90,6 @@ namespace FirmaMultiBrowser
             }
             catch (Exception e)
             {
-                string contenido_log = mensaje_error.ToString();
                 Environment.Exit(0);
             }
          
@@ -144,8 +143,6 @@ namespace FirmaMultiBrowser
                         string mensaje_signalr = new JavaScriptSerializer().Serialize(respuesta);
 
                         await mensajeSignalrAsync(context, mensaje_signalr, url_servidor);
-
-                        var cancellationTokenSource = new CancellationTokenSource();
 
                         var httpWebRequest = (HttpWebRequest)WebRequest.Create(url_servidor+ "/webapi/api/login/authenticate?username=YOUR_USERNAME&password=YOUR_PASSWORD");
                         httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
@@ -468,13 +465,11 @@ namespace FirmaMultiBrowser
                     {
 
                         X509Certificate2 x509cert_n = new X509Certificate2(Convert.FromBase64String(xml.GetElementsByTagName("X509Certificate").Item(i).InnerText));
-                        string x = ((XmlElement)nodeList[i]).OuterXml;
                         signedXml.LoadXml((XmlElement)nodeList[i]);
                         if (signedXml.CheckSignature(x509cert_n, true) == true)
                         {
                             nodos_correctos = nodos_correctos + 1;
                         }
-                        x509cert_n = null;
                     }
 
                     if (n_nodos_firma == nodos_correctos)
@@ -665,7 +660,6 @@ namespace FirmaMultiBrowser
             int val = 0;
             string Texto = extension.Format(false).Replace(" ", "");
 
-            string[] datos = new string[3];
             Texto = Texto.Split(new[] { '=' })[1].Substring(4);
 
             //This is the RUT part
@@ -688,7 +682,7 @@ namespace FirmaMultiBrowser
             {
                 Caracter_2 = Left(Texto, 2);
                 Texto = Right(Texto, Texto.Length - 2);
-                caracter = ((char)Convert.ToChar(Convertir_Hex_a_Dec(Caracter_2)));
+                caracter = Convert.ToChar(Convertir_Hex_a_Dec(Caracter_2));
                 RUT = RUT + caracter;
             }
 
@@ -867,7 +861,6 @@ namespace FirmaMultiBrowser
             {
                 DateTime Fecha_Inicio = default(DateTime);
                 DateTime Fecha_Fin = default(DateTime);
-                Fecha_Inicio = fecha_hoy;
                 Fecha_Inicio = Convert.ToDateTime(certificado.GetEffectiveDateString());
                 Fecha_Fin = Convert.ToDateTime(certificado.GetExpirationDateString());
 
@@ -1101,7 +1094,6 @@ namespace FirmaMultiBrowser
                         tipo_certificado_aux = Obtener_Tipo_Certificado();
                         Correo = Obtener_Email();
                         RUN_Firma = RUTs[0];
-                        string RUT_Mandante = RUTs[1];
                     }
                     catch (Exception ex)
                     {
@@ -1352,7 +1344,6 @@ namespace FirmaMultiBrowser
 
                 XmlNodeList nodos = Xml_Entrada.GetElementsByTagName("Signature");
 
-                int numNodos = Contabiliza_Nodo(Xml_Entrada, "Signature");
                 string[] aURI = URI.Split(",".ToCharArray());
                 int k = aURI.Length;
                 foreach (XmlNode nodo in nodos)
@@ -1514,7 +1505,7 @@ namespace FirmaMultiBrowser
                         {
                             aCertificado = nodos.Item(i).Attributes.GetNamedItem("Id").Value.Split("|".ToCharArray());
                             id_firmante = System.Convert.ToInt32(aCertificado[1]);
-                            cantidad = (int)System.Convert.ToInt32(aCertificado[2]);
+                            cantidad = System.Convert.ToInt32(aCertificado[2]);
                             // 'Si es firma con o sin destino validar que el numero total de firmantes sea similar al parametro
                             if (n_correlativo == 0)
                             {
@@ -1562,7 +1553,6 @@ namespace FirmaMultiBrowser
                     URL = ext.Format(false);
                 }
             }
-            string[] aCadena = new string[2];
             URL = URL.Split(new[] { '=' })[1];
 
             return URL;
