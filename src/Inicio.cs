@@ -233,7 +233,7 @@ namespace FirmaMultiBrowser
                                 {
                                     using (var reader = new StreamReader(stream))
                                     {
-                                        resultadoXML = reader.ReadToEnd().ToString();
+                                        resultadoXML = reader.ReadToEnd();
                                     }
                                 }
                             }
@@ -630,7 +630,7 @@ namespace FirmaMultiBrowser
                 {
                     using (var reader = new StreamReader(stream))
                     {
-                        resultado = reader.ReadToEnd().ToString();
+                        resultado = reader.ReadToEnd();
                     }
                 }
             }
@@ -766,7 +766,7 @@ namespace FirmaMultiBrowser
             string email = null;
             try
             {
-                email = certificado.Subject.Split(new[] { '=' })[1].ToString().Split(new[] { ',' })[0].ToString();
+                email = certificado.Subject.Split(new[] { '=' })[1].Split(new[] { ',' })[0];
             }
             catch
             {
@@ -780,8 +780,8 @@ namespace FirmaMultiBrowser
             string cuil = null;
             try
             {
-                cuil = certificado.Subject.Split(new[] { "SERIALNUMBER=" }, StringSplitOptions.None)[1].ToString().Split(new[] { ',' })[0].ToString();
-                cuil = cuil.Split(' ')[1].ToString();
+                cuil = certificado.Subject.Split(new[] { "SERIALNUMBER=" }, StringSplitOptions.None)[1].Split(new[] { ',' })[0];
+                cuil = cuil.Split(' ')[1];
                 if (!Validar_CUIL(cuil))
                 {
                     cuil = "";
@@ -799,7 +799,7 @@ namespace FirmaMultiBrowser
             string pais = null;
             try
             {
-                pais = certificado.Subject.Split(new[] { "C=" }, StringSplitOptions.None)[1].ToString().Split(new[] { ',' })[0].ToString();
+                pais = certificado.Subject.Split(new[] { "C=" }, StringSplitOptions.None)[1].Split(new[] { ',' })[0];
             }
             catch
             {
@@ -918,30 +918,30 @@ namespace FirmaMultiBrowser
                 }
                 try
                 {
-                    fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "dd-MM-yyyy HH:mm:ss", culture);
+                    fecha_hoy = DateTime.ParseExact(fecha_servidor, "dd-MM-yyyy HH:mm:ss", culture);
                 }
                 catch
                 {
                     try
                     {
-                        fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "dd/MM/yyyy HH:mm:ss", culture);
+                        fecha_hoy = DateTime.ParseExact(fecha_servidor, "dd/MM/yyyy HH:mm:ss", culture);
                     }
                     catch
                     {
                         try
                         {
-                            fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "MM-dd-yyyy HH:mm:ss", culture);
+                            fecha_hoy = DateTime.ParseExact(fecha_servidor, "MM-dd-yyyy HH:mm:ss", culture);
                         }
                         catch
                         {
                             try
                             {
-                                fecha_hoy = DateTime.ParseExact(fecha_servidor.ToString(), "MM/dd/yyyy HH:mm:ss", culture);
+                                fecha_hoy = DateTime.ParseExact(fecha_servidor, "MM/dd/yyyy HH:mm:ss", culture);
                             }
                             catch (Exception ex)
                             {
                                 error = error + 1;
-                                mensaje = mensaje + "-No se puede obtener la fecha actual del servidor (e2-" + ex.Message + "--" + fecha_servidor + "--"+ fechactual.ToString()+")";
+                                mensaje = mensaje + "-No se puede obtener la fecha actual del servidor (e2-" + ex.Message + "--" + fecha_servidor + "--"+ fechactual+")";
                             }
                         }
                     }
@@ -1358,7 +1358,7 @@ namespace FirmaMultiBrowser
 
                                 for (int i = 2; i <= n_uri - 1; i++)
                                 {
-                                    valor_uri = nodo.FirstChild.ChildNodes[i].Attributes.GetNamedItem("URI").Value.ToString();
+                                    valor_uri = nodo.FirstChild.ChildNodes[i].Attributes.GetNamedItem("URI").Value;
                                     for (int j = 0; j <= aURI.Length - 1; j++)
                                     {
                                         if (aURI[j] == valor_uri)
@@ -1378,7 +1378,7 @@ namespace FirmaMultiBrowser
 
                             for (int i = 2; i <= n_uri - 1; i++)
                             {
-                                valor_uri = nodo.FirstChild.ChildNodes[i].Attributes.GetNamedItem("URI").Value.ToString();
+                                valor_uri = nodo.FirstChild.ChildNodes[i].Attributes.GetNamedItem("URI").Value;
                                 for (int j = 0; j <= aURI.Length - 1; j++)
                                 {
                                     if (aURI[j] == valor_uri)
