@@ -5,7 +5,6 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Security.Cryptography.Xml;
-using System.Threading;
 using System.Security.Cryptography;
 using System.Xml.XPath;
 using X509Crl = Mono.Security.X509.X509Crl;
@@ -224,7 +223,7 @@ namespace FirmaMultiBrowser
 
                             string url_xml = url_servidor + "/webapi/api/customers/retornaxml?libro=" + id_libro + "&hoja=" + hoja + "&cookie=" + Cookie;
                             Uri urlXml = new Uri(url_xml);
-                            var peticion = (HttpWebRequest)System.Net.WebRequest.Create(urlXml);
+                            var peticion = (HttpWebRequest)WebRequest.Create(urlXml);
                             peticion.PreAuthenticate = true;
                             peticion.Headers.Add("Authorization", "Bearer " + this.token);
                             using (var httpResponse = (HttpWebResponse)peticion.GetResponse())
